@@ -45,6 +45,7 @@ namespace App.Printing
 							if (response != null)
 							{
 								docType = response.ContentType.ToLower();
+								response.Close();
 							}
 						}
 
