@@ -98,6 +98,10 @@ namespace App.Printing
 					e.Graphics.MeasureString(text, font,
 						e.MarginBounds.Size, System.Drawing.StringFormat.GenericTypographic, out int charactersOnPage, out int linesPerPage);
 					e.Graphics.DrawString(text, font, System.Drawing.Brushes.Black, e.MarginBounds, System.Drawing.StringFormat.GenericTypographic);
+					if (font != PrintBehavior.PrintFont)
+					{
+						font.Dispose();
+					}
 
 					text = text.Substring(charactersOnPage);
 					e.HasMorePages = text.Length > 0;
@@ -106,6 +110,7 @@ namespace App.Printing
 				}
 			});
 			pd.Print();
+			pd.Dispose();
 		}
 
 		protected void PrintPdf(string imageUrl, string? printerName)
