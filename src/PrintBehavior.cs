@@ -51,7 +51,7 @@ namespace App.Printing
 
 						if (docType.StartsWith(ws.WSM.imageContentType()))
 						{
-							PrintPdf(printUri,printerName);
+							PrintImage(printUri,printerName);
 						}
 						else if (docType.StartsWith(ws.WSM.pdfContentType()))
 						{
@@ -113,7 +113,7 @@ namespace App.Printing
 			pd.Dispose();
 		}
 
-		protected void PrintPdf(string imageUrl, string? printerName)
+		protected void PrintImage(string imageUrl, string? printerName)
 		{
 			PrintDocument pd = new PrintDocument();
 			if (printerName != null)
