@@ -179,16 +179,14 @@ namespace App.Printing
 		
 		protected string DownloadToTempFile(string uri)
 		{
-			var path = Path.GetTempPath();
-			var name = Path.GetTempFileName();
-			var full = Path.Combine(path, name);
+			var path = Path.GetTempFileName();
 
 			using (var client = new WebClient())
 			{
-				client.DownloadFile(ToWebUri(uri), full);
+				client.DownloadFile(ToWebUri(uri), path);
 			}
 
-			return full;
+			return path;
 		}
 
 		private static Uri ToWebUri(string address)
