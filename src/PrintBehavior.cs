@@ -140,9 +140,9 @@ namespace App.Printing
 			pd.Dispose();
 		}
 		
-		protected void PrintPdfDocument(string docPath, string? printerName)
+		protected void PrintPdfDocument(string docUrl, string? printerName)
 		{
-			string path = DownloadToTempFile(docPath);
+			string path = DownloadToTempFile(docUrl);
 
 			PdfDocument? pdfDocument = null;
 			PrintDocument? pd = null;
@@ -166,15 +166,15 @@ namespace App.Printing
 			}
 		}
 
-		protected void PrintRaw(string docPath)
+		protected void PrintRaw(string docUrl)
 		{
-			var content = DownloadToTempFile(docPath);
+			var path = DownloadToTempFile(docUrl);
 
 			PrintDocument pd = new PrintDocument();
 			IPrinter printer = new Printer();
-			printer.PrintRawFile(pd.PrinterSettings.PrinterName, content, Path.GetFileNameWithoutExtension(docPath), false);
+			printer.PrintRawFile(pd.PrinterSettings.PrinterName, path, Path.GetFileNameWithoutExtension(docUrl), false);
 
-			File.Delete(content);
+			File.Delete(path);
 		}
 		
 		protected string DownloadToTempFile(string uri)
